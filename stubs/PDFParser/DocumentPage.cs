@@ -1,0 +1,267 @@
+// Part of the stand-in for the native PDFParser engine: handles, memory handed out, Document and Page.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.InteropServices;
+using UglyToad.PdfPig;
+using UglyToad.PdfPig.Tokens;
+
+namespace PDFParser;
+
+[StructLayout(LayoutKind.Sequential)]
+struct Rect { public float left, bottom, right, top; }
+
+[StructLayout(LayoutKind.Sequential)]
+struct Vec { public float x, y; }
+
+[StructLayout(LayoutKind.Sequential)]
+struct ByteArray { public IntPtr data; public long size; }
+
+/// <summary>
+/// Every object behind a handle. A handle is a GCHandle to the object; Dup adds one, Free drops
+/// one. Handles the object lends to its children, and the memory it hands out, stay valid while
+/// the object lives: lent handles are released when its last own handle is freed, memory when
+/// it is collected.
+/// </summary>
+class Obj
+{
+    int refs;
+    readonly List<GCHandle> lent = new();
+    readonly List<IntPtr> mem = new();
+
+    ~Obj()
+    {
+        foreach (var p in mem) Marshal.FreeHGlobal(p);
+    }
+
+    public static T From<T>(IntPtr h) where T : class => h == IntPtr.Zero ? null : GCHandle.FromIntPtr(h).Target as T;
+
+    public static IntPtr Own(Obj o)
+    {
+        if (o == null) return IntPtr.Zero;
+        o.refs++;
+        return GCHandle.ToIntPtr(GCHandle.Alloc(o));
+    }
+
+    public static IntPtr Dup(IntPtr h) => Own(From<Obj>(h));
+
+    public static void Free(IntPtr h)
+    {
+        var o = From<Obj>(h);
+        if (o == null) return;
+        GCHandle.FromIntPtr(h).Free();
+        if (--o.refs > 0) return;
+        foreach (var g in o.lent) g.Free();
+        o.lent.Clear();
+    }
+
+    /// <summary>A handle to child that this object keeps and the caller must not free.</summary>
+    public IntPtr Lend(Obj child)
+    {
+        if (child == null) return IntPtr.Zero;
+        var g = GCHandle.Alloc(child);
+        lent.Add(g);
+        return GCHandle.ToIntPtr(g);
+    }
+
+    public IntPtr Keep(IntPtr p)
+    {
+        mem.Add(p);
+        return p;
+    }
+
+    public IntPtr Uni(string s) => s == null ? IntPtr.Zero : Keep(Marshal.StringToHGlobalUni(s));
+
+    public IntPtr Utf8(string s)
+    {
+        if (s == null) return IntPtr.Zero;
+        var b = System.Text.Encoding.UTF8.GetBytes(s + "\0");
+        var p = Keep(Marshal.AllocHGlobal(b.Length));
+        Marshal.Copy(b, 0, p, b.Length);
+        return p;
+    }
+
+    public unsafe IntPtr Struct<T>(T value) where T : unmanaged
+    {
+        var p = Keep(Marshal.AllocHGlobal(sizeof(T)));
+        *(T*)p = value;
+        return p;
+    }
+
+    public IntPtr Bytes(byte[] b)
+    {
+        if (b == null) return IntPtr.Zero;
+        var data = Keep(Marshal.AllocHGlobal(Math.Max(1, b.Length)));
+        Marshal.Copy(b, 0, data, b.Length);
+        return Struct(new ByteArray { data = data, size = b.Length });
+    }
+
+    public IntPtr Floats(float[] f)
+    {
+        if (f == null) return IntPtr.Zero;
+        var data = Keep(Marshal.AllocHGlobal(Math.Max(1, f.Length * 4)));
+        Marshal.Copy(f, 0, data, f.Length);
+        return Struct(new ByteArray { data = data, size = f.Length });
+    }
+}
+
+/// <summary>Reads of the file's objects: references resolved, entries looked up.</summary>
+class Doc : Obj
+{
+    public PdfDocument pdf;
+    readonly Dictionary<int, PageObj> pages = new();
+
+    public IToken Resolve(IToken t)
+    {
+        try
+        {
+            while (t is IndirectReferenceToken r) t = pdf.Structure.GetObject(r.Data)?.Data;
+        }
+        catch (Exception)
+        {
+            return null;
+        }
+        return t;
+    }
+
+    public T Get<T>(IToken dict, string key) where T : class, IToken
+    {
+        if (Resolve(dict) is StreamToken s) dict = s.StreamDictionary;
+        return Resolve(dict) is DictionaryToken d && d.TryGet(NameToken.Create(key), out var v) ? Resolve(v) as T : null;
+    }
+
+    public DictionaryToken Catalog => pdf.Structure.Catalog.CatalogDictionary;
+
+    public PageObj Page(int no)
+    {
+        if (pdf == null || no < 1 || no > pdf.NumberOfPages) return null;
+        if (!pages.TryGetValue(no, out var p)) pages[no] = p = new PageObj { doc = this, page = pdf.GetPage(no), no = no };
+        return p;
+    }
+
+    /// <summary>The 1-based number of the page whose dictionary is the object r, 0 when none is.</summary>
+    public int PageNumber(IndirectReferenceToken r)
+    {
+        for (int i = 1; r != null && i <= pdf.NumberOfPages; i++)
+        {
+            if (Page(i).page.Dictionary.Equals(Resolve(r))) return i;
+        }
+        return 0;
+    }
+
+    public static float[] Numbers(ArrayToken a) => a == null ? null : a.Data.Select(t => (float)((t as NumericToken)?.Double ?? 0)).ToArray();
+
+    public static Rect ToRect(ArrayToken a)
+    {
+        var n = Numbers(a);
+        if (n == null || n.Length < 4) return default;
+        return new Rect { left = Math.Min(n[0], n[2]), bottom = Math.Min(n[1], n[3]), right = Math.Max(n[0], n[2]), top = Math.Max(n[1], n[3]) };
+    }
+}
+
+class PageObj : Obj
+{
+    public Doc doc;
+    public UglyToad.PdfPig.Content.Page page;
+    public int no;
+
+    /// <summary>An entry of the page dictionary, else of the page tree above it.</summary>
+    public T Inherited<T>(string key) where T : class, IToken
+    {
+        IToken d = page.Dictionary;
+        for (int depth = 0; d != null && depth < 64; depth++)
+        {
+            var v = doc.Get<T>(d, key);
+            if (v != null) return v;
+            d = doc.Get<DictionaryToken>(d, "Parent");
+        }
+        return null;
+    }
+
+    public Rect Box(string name)
+    {
+        var box = name == "MediaBox" || name == "CropBox" ? Inherited<ArrayToken>(name) : doc.Get<ArrayToken>(page.Dictionary, name);
+        if (box != null) return Doc.ToRect(box);
+        return name == "MediaBox" ? default : Box(name == "CropBox" ? "MediaBox" : "CropBox");
+    }
+}
+
+static class DocumentExports
+{
+    [UnmanagedCallersOnly(EntryPoint = "ExpaInitialize")]
+    static void Initialize() { }
+
+    [UnmanagedCallersOnly(EntryPoint = "ExpaDocumentCreateObject")]
+    static IntPtr CreateObject() => Obj.Own(new Doc());
+
+    [UnmanagedCallersOnly(EntryPoint = "ExpaDocumentDupObject")]
+    static IntPtr DupObject(IntPtr h) => Obj.Dup(h);
+
+    [UnmanagedCallersOnly(EntryPoint = "ExpaDocumentFreeObject")]
+    static void FreeObject(IntPtr h) => Obj.Free(h);
+
+    [UnmanagedCallersOnly(EntryPoint = "ExpaDocumentOpenW")]
+    static int OpenW(IntPtr h, IntPtr fileName, IntPtr password)
+    {
+        var d = Obj.From<Doc>(h);
+        if (d == null || fileName == IntPtr.Zero) return 0;
+        try
+        {
+            d.pdf = PdfDocument.Open(Marshal.PtrToStringUni(fileName), new ParsingOptions { Password = Marshal.PtrToStringUni(password) });
+            return 1;
+        }
+        catch (Exception)
+        {
+            return 0;
+        }
+    }
+
+    [UnmanagedCallersOnly(EntryPoint = "ExpaDocumentGetPageCount")]
+    static int GetPageCount(IntPtr h) => Obj.From<Doc>(h)?.pdf?.NumberOfPages ?? 0;
+
+    [UnmanagedCallersOnly(EntryPoint = "ExpaDocumentGetPage")]
+    static IntPtr GetPage(IntPtr h, int pageNo)
+    {
+        var d = Obj.From<Doc>(h);
+        return d == null ? IntPtr.Zero : d.Lend(d.Page(pageNo));
+    }
+
+    [UnmanagedCallersOnly(EntryPoint = "ExpaPageDupObject")]
+    static IntPtr PageDupObject(IntPtr h) => Obj.Dup(h);
+
+    [UnmanagedCallersOnly(EntryPoint = "ExpaPageFreeObject")]
+    static void PageFreeObject(IntPtr h) => Obj.Free(h);
+
+    static unsafe int Box(IntPtr h, Rect* box, string name)
+    {
+        var p = Obj.From<PageObj>(h);
+        if (p == null || box == null) return 0;
+        *box = p.Box(name);
+        return 1;
+    }
+
+    [UnmanagedCallersOnly(EntryPoint = "ExpaPageGetMediaBox2")]
+    static unsafe int GetMediaBox2(IntPtr h, Rect* box) => Box(h, box, "MediaBox");
+
+    [UnmanagedCallersOnly(EntryPoint = "ExpaPageGetCropBox2")]
+    static unsafe int GetCropBox2(IntPtr h, Rect* box) => Box(h, box, "CropBox");
+
+    [UnmanagedCallersOnly(EntryPoint = "ExpaPageGetBleedBox2")]
+    static unsafe int GetBleedBox2(IntPtr h, Rect* box) => Box(h, box, "BleedBox");
+
+    [UnmanagedCallersOnly(EntryPoint = "ExpaPageGetTrimBox2")]
+    static unsafe int GetTrimBox2(IntPtr h, Rect* box) => Box(h, box, "TrimBox");
+
+    [UnmanagedCallersOnly(EntryPoint = "ExpaPageGetArtBox2")]
+    static unsafe int GetArtBox2(IntPtr h, Rect* box) => Box(h, box, "ArtBox");
+
+    [UnmanagedCallersOnly(EntryPoint = "ExpaPageGetRotate")]
+    static int GetRotate(IntPtr h) => (int)(Obj.From<PageObj>(h)?.Inherited<NumericToken>("Rotate")?.Int ?? 0);
+
+    [UnmanagedCallersOnly(EntryPoint = "ExpaPageGetDocument")]
+    static IntPtr GetDocument(IntPtr h)
+    {
+        var p = Obj.From<PageObj>(h);
+        return p == null ? IntPtr.Zero : p.Lend(p.doc);
+    }
+}
