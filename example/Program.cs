@@ -19,5 +19,14 @@ for (int no = 1; no <= doc.PageCount; no++)
     using var page = doc.GetPage(no);
     var box = page.MediaBox;
     Console.WriteLine($"page {no}: media box [{box.left} {box.bottom} {box.right} {box.top}], rotate {page.Rotate}");
+    using var content = page.Content;
+    for (var text = content?.GetNextText(); text != null; text = content.GetNextText())
+    {
+        using (text)
+        {
+            var at = text.Position[0];
+            Console.WriteLine($"  text at ({at.x:0.##}, {at.y:0.##}), {text.FontSize} pt: {text.UnicodeString}");
+        }
+    }
 }
 return 0;

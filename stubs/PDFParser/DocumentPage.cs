@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
 using UglyToad.PdfPig;
+using UglyToad.PdfPig.Core;
 using UglyToad.PdfPig.Tokens;
 
 namespace PDFParser;
@@ -88,21 +89,17 @@ class Obj
         return p;
     }
 
-    public IntPtr Bytes(byte[] b)
+    /// <summary>The items laid out one after another in memory this object keeps.</summary>
+    public unsafe IntPtr Items<T>(T[] v) where T : unmanaged
     {
-        if (b == null) return IntPtr.Zero;
-        var data = Keep(Marshal.AllocHGlobal(Math.Max(1, b.Length)));
-        Marshal.Copy(b, 0, data, b.Length);
-        return Struct(new ByteArray { data = data, size = b.Length });
+        if (v == null) return IntPtr.Zero;
+        var p = Keep(Marshal.AllocHGlobal(Math.Max(1, v.Length * sizeof(T))));
+        v.CopyTo(new Span<T>((void*)p, v.Length));
+        return p;
     }
 
-    public IntPtr Floats(float[] f)
-    {
-        if (f == null) return IntPtr.Zero;
-        var data = Keep(Marshal.AllocHGlobal(Math.Max(1, f.Length * 4)));
-        Marshal.Copy(f, 0, data, f.Length);
-        return Struct(new ByteArray { data = data, size = f.Length });
-    }
+    /// <summary>A PDFByteArray or PDFFloatArray: the items and their count.</summary>
+    public IntPtr Sized<T>(T[] v) where T : unmanaged => v == null ? IntPtr.Zero : Struct(new ByteArray { data = Items(v), size = v.Length });
 }
 
 /// <summary>Reads of the file's objects: references resolved, entries looked up.</summary>
@@ -176,6 +173,32 @@ class PageObj : Obj
             d = doc.Get<DictionaryToken>(d, "Parent");
         }
         return null;
+    }
+
+    /// <summary>
+    /// Turns a point of PdfPig's view of the page, which starts at the crop box's lower left and
+    /// is turned by /Rotate, back into the page's default user space.
+    /// </summary>
+    public Vec Unturn(PdfPoint p)
+    {
+        var crop = page.CropBox.Bounds;
+        double w = crop.Width, h = crop.Height, x = p.X, y = p.Y;
+        (x, y) = ((page.Rotation.Value % 360 + 360) % 360) switch
+        {
+            90 => (w - y, x),
+            180 => (w - x, h - y),
+            270 => (y, h - x),
+            _ => (x, y),
+        };
+        return new Vec { x = (float)(x + crop.Left), y = (float)(y + crop.Bottom) };
+    }
+
+    /// <summary>The smallest upright rectangle in default user space holding the given points of PdfPig's view.</summary>
+    public Rect Bounds(IEnumerable<PdfPoint> points)
+    {
+        var v = points.Select(Unturn).ToList();
+        if (v.Count == 0) return default;
+        return new Rect { left = v.Min(q => q.x), bottom = v.Min(q => q.y), right = v.Max(q => q.x), top = v.Max(q => q.y) };
     }
 
     public Rect Box(string name)
@@ -257,6 +280,13 @@ static class DocumentExports
 
     [UnmanagedCallersOnly(EntryPoint = "ExpaPageGetRotate")]
     static int GetRotate(IntPtr h) => (int)(Obj.From<PageObj>(h)?.Inherited<NumericToken>("Rotate")?.Int ?? 0);
+
+    [UnmanagedCallersOnly(EntryPoint = "ExpaPageGetContent")]
+    static IntPtr GetContent(IntPtr h)
+    {
+        var p = Obj.From<PageObj>(h);
+        return p == null ? IntPtr.Zero : p.Lend(new ContentObj { page = p });
+    }
 
     [UnmanagedCallersOnly(EntryPoint = "ExpaPageGetDocument")]
     static IntPtr GetDocument(IntPtr h)
