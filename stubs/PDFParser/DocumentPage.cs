@@ -5,6 +5,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Core;
+using UglyToad.PdfPig.Filters;
 using UglyToad.PdfPig.Tokens;
 
 namespace PDFParser;
@@ -125,6 +126,26 @@ class Doc : Obj
     {
         if (Resolve(dict) is StreamToken s) dict = s.StreamDictionary;
         return Resolve(dict) is DictionaryToken d && d.TryGet(NameToken.Create(key), out var v) ? Resolve(v) as T : null;
+    }
+
+    /// <summary>The bytes of a string, a hex string or a stream's decoded data; null for anything else.</summary>
+    public byte[] Data(IToken t)
+    {
+        switch (Resolve(t))
+        {
+            case StringToken s: return s.GetBytes();
+            case HexToken x: return x.Bytes.ToArray();
+            case StreamToken s:
+                try
+                {
+                    return s.Decode(DefaultFilterProvider.Instance).ToArray();
+                }
+                catch (Exception)
+                {
+                    return null;
+                }
+            default: return null;
+        }
     }
 
     public DictionaryToken Catalog => pdf.Structure.Catalog.CatalogDictionary;

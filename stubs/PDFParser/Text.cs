@@ -22,6 +22,15 @@ class ContentObj : Obj
         texts ??= TextObj.Runs(page);
         return nextText < texts.Count ? texts[nextText++] : null;
     }
+
+    List<ImageObj> images;
+    int nextImage;
+
+    public ImageObj NextImage()
+    {
+        images ??= ImageObj.OfPage(page);
+        return nextImage < images.Count ? images[nextImage++] : null;
+    }
 }
 
 /// <summary>What one text-showing operator (Tj, TJ, ' or ") painted.</summary>
