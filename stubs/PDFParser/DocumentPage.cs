@@ -23,10 +23,12 @@ struct ByteArray { public IntPtr data; public long size; }
 /// Every object behind a handle. A handle is a GCHandle to the object; Dup adds one, Free drops
 /// one. Handles the object lends to its children, and the memory it hands out, stay valid while
 /// the object lives: lent handles are released when its last own handle is freed, memory when
-/// it is collected.
+/// it is collected. The wrappers free handles from their finalizers too, so counts and lists
+/// change under one lock.
 /// </summary>
 class Obj
 {
+    static readonly object Gate = new();
     int refs;
     readonly List<GCHandle> lent = new();
     readonly List<IntPtr> mem = new();
@@ -41,8 +43,11 @@ class Obj
     public static IntPtr Own(Obj o)
     {
         if (o == null) return IntPtr.Zero;
-        o.refs++;
-        return GCHandle.ToIntPtr(GCHandle.Alloc(o));
+        lock (Gate)
+        {
+            o.refs++;
+            return GCHandle.ToIntPtr(GCHandle.Alloc(o));
+        }
     }
 
     public static IntPtr Dup(IntPtr h) => Own(From<Obj>(h));
@@ -51,24 +56,30 @@ class Obj
     {
         var o = From<Obj>(h);
         if (o == null) return;
-        GCHandle.FromIntPtr(h).Free();
-        if (--o.refs > 0) return;
-        foreach (var g in o.lent) g.Free();
-        o.lent.Clear();
+        lock (Gate)
+        {
+            GCHandle.FromIntPtr(h).Free();
+            if (--o.refs > 0) return;
+            foreach (var g in o.lent) g.Free();
+            o.lent.Clear();
+        }
     }
 
     /// <summary>A handle to child that this object keeps and the caller must not free.</summary>
     public IntPtr Lend(Obj child)
     {
         if (child == null) return IntPtr.Zero;
-        var g = GCHandle.Alloc(child);
-        lent.Add(g);
-        return GCHandle.ToIntPtr(g);
+        lock (Gate)
+        {
+            var g = GCHandle.Alloc(child);
+            lent.Add(g);
+            return GCHandle.ToIntPtr(g);
+        }
     }
 
     public IntPtr Keep(IntPtr p)
     {
-        mem.Add(p);
+        lock (Gate) mem.Add(p);
         return p;
     }
 
@@ -307,6 +318,33 @@ static class DocumentExports
     {
         var p = Obj.From<PageObj>(h);
         return p == null ? IntPtr.Zero : p.Lend(new ContentObj { page = p });
+    }
+
+    [UnmanagedCallersOnly(EntryPoint = "ExpaPageGetHasColor")]
+    static int GetHasColor(IntPtr h)
+    {
+        var p = Obj.From<PageObj>(h);
+        if (p == null) return 0;
+        static bool Colored(UglyToad.PdfPig.Graphics.Colors.IColor c)
+        {
+            if (c == null) return false;
+            var (r, g, b) = c.ToRGBValues();
+            return r != g || g != b;
+        }
+        bool colored = p.page.Letters.Any(l => Colored(l.Color))
+            || p.page.Paths.Any(path => path.IsFilled && Colored(path.FillColor) || path.IsStroked && Colored(path.StrokeColor))
+            || ImageObj.OfPage(p).Any(im => im.cs?.IsColor == true);
+        return colored ? 1 : 0;
+    }
+
+    [UnmanagedCallersOnly(EntryPoint = "ExpaPageGetDeviceColorantW")]
+    static IntPtr GetDeviceColorantW(IntPtr h)
+    {
+        var p = Obj.From<PageObj>(h);
+        var spaces = p?.doc.Get<DictionaryToken>(p.Inherited<DictionaryToken>("Resources"), "ColorSpace");
+        var names = spaces?.Data.Values.Select(t => ColorSpaceObj.Of(p.doc, null, t))
+            .Where(cs => cs?.name == "Separation" || cs?.name == "DeviceN").SelectMany(cs => cs.colorants).ToList();
+        return names?.Count > 0 ? p.Uni(string.Join(", ", names)) : IntPtr.Zero;
     }
 
     [UnmanagedCallersOnly(EntryPoint = "ExpaPageGetDocument")]

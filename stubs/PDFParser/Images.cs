@@ -73,8 +73,8 @@ class ImageObj : Obj
     public int width, height, bpc, objNumber;
     public bool isMask;
     public ColorSpaceObj cs;
-    public byte[] samples;
-    public PdfRectangle? placement;
+    public byte[] samples, encoded, stored;
+    public Rect? placement;
 
     /// <summary>An image XObject reached through token, with its object number when token is a reference.</summary>
     public static ImageObj FromStream(Doc doc, PageObj page, IToken token)
@@ -88,7 +88,7 @@ class ImageObj : Obj
             height = (int)(doc.Get<NumericToken>(d, "Height")?.Int ?? 0),
             bpc = (int)(doc.Get<NumericToken>(d, "BitsPerComponent")?.Int ?? 1),
             isMask = doc.Get<BooleanToken>(d, "ImageMask")?.Data == true,
-            samples = doc.Data(s),
+            samples = doc.Data(s), encoded = s.Data.ToArray(),
         };
         im.cs = im.isMask ? null : ColorSpaceObj.Of(doc, page, doc.Get<IToken>(d, "ColorSpace"));
         return im;
@@ -118,11 +118,12 @@ class ImageObj : Obj
                 im = new ImageObj
                 {
                     doc = doc, page = p, dict = d, width = pdfImage.WidthInSamples, height = pdfImage.HeightInSamples,
-                    bpc = pdfImage.BitsPerComponent, isMask = pdfImage.IsImageMask, samples = bytes.IsEmpty ? null : bytes.ToArray(),
+                    bpc = pdfImage.BitsPerComponent, isMask = pdfImage.IsImageMask, samples = bytes.IsEmpty ? null : bytes.ToArray(), encoded = pdfImage.RawBytes.ToArray(),
                     cs = pdfImage.IsImageMask ? null : ColorSpaceObj.Of(doc, p, doc.Get<IToken>(d, "ColorSpace") ?? doc.Get<IToken>(d, "CS")),
                 };
             }
-            im.placement = pdfImage.Bounds;
+            var b = pdfImage.Bounds;
+            im.placement = p.Bounds(new[] { b.BottomLeft, b.BottomRight, b.TopRight, b.TopLeft });
             images.Add(im);
         }
 #pragma warning restore CS0618
@@ -147,6 +148,139 @@ class ImageObj : Obj
     }
 
     public bool IsBitonal => isMask || bpc == 1 && cs?.components == 1;
+
+    int BitsPerPixel => bpc * (cs?.components ?? 1);
+
+    int RowBytes => (width * BitsPerPixel + 7) / 8;
+
+    static ulong Bits(byte[] b, long at, int count)
+    {
+        ulong v = 0;
+        for (long i = at; i < at + count; i++) v = v << 1 | (uint)(b[i >> 3] >> (int)(7 - (i & 7)) & 1);
+        return v;
+    }
+
+    static void SetBits(byte[] b, long at, int count, ulong v)
+    {
+        for (long i = at + count - 1; i >= at; i--, v >>= 1)
+        {
+            int mask = 1 << (int)(7 - (i & 7));
+            b[i >> 3] = (byte)((v & 1) != 0 ? b[i >> 3] | mask : b[i >> 3] & ~mask);
+        }
+    }
+
+    /// <summary>The samples as 8-bit DeviceRGB, null when the color space can't be converted.</summary>
+    public byte[] Rgb()
+    {
+        static ColorSpaceObj Plain(ColorSpaceObj s) => s?.name == "ICCBased" ? s.baseSpace : s;
+        var space = Plain(cs);
+        var palette = space?.name == "Indexed" ? Plain(space.baseSpace) : null;
+        var values = palette ?? space;
+        if (samples == null || values == null || !new[] { "DeviceGray", "CalGray", "DeviceRGB", "CalRGB", "DeviceCMYK" }.Contains(values.name)) return null;
+        int n = space.components, max = (1 << bpc) - 1;
+        if (samples.Length < (long)RowBytes * height) return null;
+        var rgb = new byte[width * height * 3];
+        var c = new double[n];
+        for (int y = 0, o = 0; y < height; y++)
+        {
+            for (int x = 0; x < width; x++, o += 3)
+            {
+                long at = (long)y * RowBytes * 8 + (long)x * n * bpc;
+                for (int i = 0; i < n; i++) c[i] = Bits(samples, at + i * bpc, bpc) / (double)max;
+                var v = c;
+                if (palette != null)
+                {
+                    int index = (int)Math.Round(c[0] * max), m = palette.components;
+                    v = Enumerable.Range(0, m).Select(i => (space.lookup?.ElementAtOrDefault(index * m + i) ?? 0) / 255.0).ToArray();
+                }
+                double r, g, bl;
+                if (values.components == 1) r = g = bl = v[0];
+                else if (values.components == 3) (r, g, bl) = (v[0], v[1], v[2]);
+                else (r, g, bl) = ((1 - v[0]) * (1 - v[3]), (1 - v[1]) * (1 - v[3]), (1 - v[2]) * (1 - v[3]));
+                rgb[o] = (byte)Math.Round(r * 255);
+                rgb[o + 1] = (byte)Math.Round(g * 255);
+                rgb[o + 2] = (byte)Math.Round(bl * 255);
+            }
+        }
+        return rgb;
+    }
+
+    public bool ConvertToRgb()
+    {
+        var rgb = Rgb();
+        if (rgb == null) return false;
+        (samples, bpc, cs) = (rgb, 8, ColorSpaceObj.Device(3));
+        return true;
+    }
+
+    /// <summary>Turns the samples clockwise by quarter turns.</summary>
+    public bool Turn(int quarters)
+    {
+        if (samples == null || quarters < 0 || quarters > 3) return false;
+        int bits = BitsPerPixel, w = quarters % 2 == 1 ? height : width, h = quarters % 2 == 1 ? width : height;
+        int rowBytes = (w * bits + 7) / 8;
+        if (samples.Length < (long)RowBytes * height) return false;
+        var turned = new byte[rowBytes * h];
+        for (int y = 0; y < h; y++)
+        {
+            for (int x = 0; x < w; x++)
+            {
+                var (sx, sy) = quarters switch { 1 => (y, height - 1 - x), 2 => (width - 1 - x, height - 1 - y), 3 => (width - 1 - y, x), _ => (x, y) };
+                SetBits(turned, (long)y * rowBytes * 8 + (long)x * bits, bits, Bits(samples, (long)sy * RowBytes * 8 + (long)sx * bits, bits));
+            }
+        }
+        (samples, width, height) = (turned, w, h);
+        return true;
+    }
+
+    /// <summary>The image as a file of the given extension: PNG with Flate, or the JPEG data of a DCT image.</summary>
+    public byte[] Encode(string extension, int compression)
+    {
+        extension = extension?.TrimStart('.').ToLowerInvariant();
+        if ((extension == "jpg" || extension == "jpeg") && compression == 6 && Compression == 6) return encoded;
+        if (extension != "png" || compression != 1) return null;
+        bool gray = cs != null && cs.IsMonochrome && bpc <= 16 && !isMask;
+        var data = gray ? samples : Rgb();
+        if (data == null) return null;
+        int depth = gray ? bpc : 8, rowBytes = gray ? RowBytes : width * 3;
+        var rows = new System.IO.MemoryStream();
+        using (var z = new System.IO.Compression.ZLibStream(rows, System.IO.Compression.CompressionLevel.Optimal))
+        {
+            for (int y = 0; y < height; y++)
+            {
+                z.WriteByte(0);
+                z.Write(data, y * rowBytes, rowBytes);
+            }
+        }
+        var png = new System.IO.MemoryStream();
+        png.Write(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G', 13, 10, 26, 10 });
+        var header = new byte[13];
+        System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(header, width);
+        System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(header.AsSpan(4), height);
+        header[8] = (byte)depth;
+        header[9] = (byte)(gray ? 0 : 2);
+        Chunk(png, "IHDR", header);
+        Chunk(png, "IDAT", rows.ToArray());
+        Chunk(png, "IEND", Array.Empty<byte>());
+        return png.ToArray();
+    }
+
+    static void Chunk(System.IO.Stream png, string type, byte[] data)
+    {
+        var typed = System.Text.Encoding.ASCII.GetBytes(type).Concat(data).ToArray();
+        uint crc = 0xFFFFFFFF;
+        foreach (byte b in typed)
+        {
+            crc ^= b;
+            for (int k = 0; k < 8; k++) crc = (crc & 1) != 0 ? 0xEDB88320 ^ crc >> 1 : crc >> 1;
+        }
+        var number = new byte[4];
+        System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(number, data.Length);
+        png.Write(number);
+        png.Write(typed);
+        System.Buffers.Binary.BinaryPrimitives.WriteUInt32BigEndian(number, ~crc);
+        png.Write(number);
+    }
 }
 
 class AlternateObj : Obj
@@ -232,6 +366,52 @@ static class ImageExports
     [UnmanagedCallersOnly(EntryPoint = "ExpaImageGetObjNumber")]
     static int GetObjNumber(IntPtr h) => Obj.From<ImageObj>(h)?.objNumber ?? 0;
 
+    [UnmanagedCallersOnly(EntryPoint = "ExpaImageConvertToRGB")]
+    static int ConvertToRGB(IntPtr h) => Obj.From<ImageObj>(h)?.ConvertToRgb() == true ? 1 : 0;
+
+    [UnmanagedCallersOnly(EntryPoint = "ExpaImageChangeOrientation")]
+    static int ChangeOrientation(IntPtr h, int orientation) => Obj.From<ImageObj>(h)?.Turn(orientation) == true ? 1 : 0;
+
+    [UnmanagedCallersOnly(EntryPoint = "ExpaImageGetResolution")]
+    static unsafe float GetResolution(IntPtr h, float* m)
+    {
+        var im = Obj.From<ImageObj>(h);
+        if (im?.placement is not { } r || m == null) return 0;
+        var xs = new[] { (r.left, r.bottom), (r.right, r.bottom), (r.right, r.top), (r.left, r.top) }.Select(p => m[0] * p.Item1 + m[2] * p.Item2 + m[4]).ToList();
+        float placed = xs.Max() - xs.Min();
+        return placed > 0 ? im.width * 72f / placed : 0;
+    }
+
+    [UnmanagedCallersOnly(EntryPoint = "ExpaImageStoreW")]
+    static int StoreW(IntPtr h, IntPtr fileName, int compression)
+    {
+        string file = Marshal.PtrToStringUni(fileName);
+        var data = Obj.From<ImageObj>(h)?.Encode(System.IO.Path.GetExtension(file), compression);
+        if (data == null) return 0;
+        try
+        {
+            System.IO.File.WriteAllBytes(file, data);
+            return 1;
+        }
+        catch (Exception)
+        {
+            return 0;
+        }
+    }
+
+    [UnmanagedCallersOnly(EntryPoint = "ExpaImageStoreInMemoryW")]
+    static int StoreInMemoryW(IntPtr h, IntPtr extension, int compression)
+    {
+        var im = Obj.From<ImageObj>(h);
+        var data = im?.Encode(Marshal.PtrToStringUni(extension), compression);
+        if (data == null) return 0;
+        im.stored = data;
+        return 1;
+    }
+
+    [UnmanagedCallersOnly(EntryPoint = "ExpaImageGetImage")]
+    static IntPtr GetImage(IntPtr h) => Obj.From<ImageObj>(h) is { } im ? im.Sized(im.stored) : IntPtr.Zero;
+
     [UnmanagedCallersOnly(EntryPoint = "ExpaCSDupObject")]
     static IntPtr CSDupObject(IntPtr h) => Obj.Dup(h);
 
@@ -283,5 +463,5 @@ static class ImageExports
     static int GetDefaultForPrinting(IntPtr h) => Obj.From<AlternateObj>(h)?.defaultForPrinting == true ? 1 : 0;
 
     [UnmanagedCallersOnly(EntryPoint = "ExpaAlternateGetImage")]
-    static IntPtr GetImage(IntPtr h) => Obj.From<AlternateObj>(h) is { } a ? a.Lend(a.image) : IntPtr.Zero;
+    static IntPtr GetAlternateImage(IntPtr h) => Obj.From<AlternateObj>(h) is { } a ? a.Lend(a.image) : IntPtr.Zero;
 }
