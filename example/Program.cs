@@ -28,5 +28,12 @@ for (int no = 1; no <= doc.PageCount; no++)
             Console.WriteLine($"  text at ({at.x:0.##}, {at.y:0.##}), {text.FontSize} pt: {text.UnicodeString}");
         }
     }
+    for (var annotation = page.GetFirstAnnotation(); annotation != null; annotation = page.GetNextAnnotation())
+    {
+        using (annotation)
+        {
+            Console.WriteLine($"  annotation {annotation.Subtype}");
+        }
+    }
 }
 return 0;

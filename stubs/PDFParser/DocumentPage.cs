@@ -17,6 +17,9 @@ struct Rect { public float left, bottom, right, top; }
 struct Vec { public float x, y; }
 
 [StructLayout(LayoutKind.Sequential)]
+struct Date { public int year, month, day, hour, minute, second, tzOffset; }
+
+[StructLayout(LayoutKind.Sequential)]
 struct ByteArray { public IntPtr data; public long size; }
 
 /// <summary>
@@ -168,14 +171,85 @@ class Doc : Obj
         return p;
     }
 
-    /// <summary>The 1-based number of the page whose dictionary is the object r, 0 when none is.</summary>
-    public int PageNumber(IndirectReferenceToken r)
+    Dictionary<long, int> pageNumbers;
+
+    /// <summary>The 1-based number of the page that r refers to, 0 when it is no page.</summary>
+    public int PageNumber(IToken r)
     {
-        for (int i = 1; r != null && i <= pdf.NumberOfPages; i++)
+        if (pageNumbers == null)
         {
-            if (Page(i).page.Dictionary.Equals(Resolve(r))) return i;
+            pageNumbers = new();
+            void Walk(IToken node, int depth)
+            {
+                foreach (var kid in Get<ArrayToken>(node, "Kids")?.Data ?? (IEnumerable<IToken>)Array.Empty<IToken>())
+                {
+                    if (Get<ArrayToken>(kid, "Kids") != null && depth < 64) Walk(kid, depth + 1);
+                    else if (kid is IndirectReferenceToken k) pageNumbers[k.Data.ObjectNumber] = pageNumbers.Count + 1;
+                }
+            }
+            Walk(Get<DictionaryToken>(Catalog, "Pages"), 0);
         }
-        return 0;
+        return r is IndirectReferenceToken p ? pageNumbers.GetValueOrDefault(p.Data.ObjectNumber) : 0;
+    }
+
+    /// <summary>The entries of a name tree, in order.</summary>
+    public IEnumerable<(string key, IToken value)> NameTree(IToken node, int depth = 0)
+    {
+        var names = Get<ArrayToken>(node, "Names");
+        for (int i = 0; names != null && i + 1 < names.Length; i += 2)
+        {
+            yield return (TextString(names[i]), names[i + 1]);
+        }
+        foreach (var kid in depth < 64 ? Get<ArrayToken>(node, "Kids")?.Data ?? Enumerable.Empty<IToken>() : Enumerable.Empty<IToken>())
+        {
+            foreach (var entry in NameTree(kid, depth + 1)) yield return entry;
+        }
+    }
+
+    /// <summary>Where a dictionary with /Dest, or with a /GoTo action in /A, leads.</summary>
+    public IToken Destination(IToken dict)
+    {
+        var dest = Get<IToken>(dict, "Dest");
+        var action = Get<DictionaryToken>(dict, "A");
+        return dest ?? (Get<NameToken>(action, "S")?.Data == "GoTo" ? Get<IToken>(action, "D") : null);
+    }
+
+    /// <summary>The page a destination points at: an explicit one, or a name the catalog's /Dests or /Names /Dests resolves.</summary>
+    public int DestinationPage(IToken dest)
+    {
+        dest = Resolve(dest);
+        if (dest is NameToken n) dest = Get<IToken>(Get<DictionaryToken>(Catalog, "Dests"), n.Data);
+        else if (dest is StringToken || dest is HexToken)
+        {
+            string name = TextString(dest);
+            dest = NameTree(Get<DictionaryToken>(Get<DictionaryToken>(Catalog, "Names"), "Dests")).FirstOrDefault(e => e.key == name).value;
+        }
+        if (Resolve(dest) is DictionaryToken) dest = Get<IToken>(dest, "D");
+        var target = Resolve(dest) is ArrayToken a && a.Length > 0 ? a[0] : null;
+        return target is NumericToken index ? index.Int + 1 : PageNumber(target);
+    }
+
+    /// <summary>A text string: UTF-16BE or UTF-8 after their byte order marks, else PDFDocEncoding.</summary>
+    public string TextString(IToken t)
+    {
+        var b = Resolve(t) is StreamToken ? null : Data(t);
+        if (b == null) return null;
+        if (b.Length >= 2 && b[0] == 0xFE && b[1] == 0xFF) return System.Text.Encoding.BigEndianUnicode.GetString(b, 2, b.Length - 2);
+        if (b.Length >= 3 && b[0] == 0xEF && b[1] == 0xBB && b[2] == 0xBF) return System.Text.Encoding.UTF8.GetString(b, 3, b.Length - 3);
+        return PdfDocEncoding.TryConvertBytesToString(b, out var s) ? s : System.Text.Encoding.Latin1.GetString(b);
+    }
+
+    /// <summary>A date string D:YYYYMMDDHHmmSSOHH'mm' into a Date; false when it is none.</summary>
+    public static bool ParseDate(string text, out Date date)
+    {
+        date = default;
+        if (text == null) return false;
+        var m = System.Text.RegularExpressions.Regex.Match(text, @"^(?:D:)?(\d{4})(\d{2})?(\d{2})?(\d{2})?(\d{2})?(\d{2})?(?:([+\-Z])(\d{2})?'?(\d{2})?'?)?");
+        if (!m.Success) return false;
+        int Part(int i, int fallback) => m.Groups[i].Success ? int.Parse(m.Groups[i].Value) : fallback;
+        int offset = Part(8, 0) * 60 + Part(9, 0);
+        date = new Date { year = Part(1, 0), month = Part(2, 1), day = Part(3, 1), hour = Part(4, 0), minute = Part(5, 0), second = Part(6, 0), tzOffset = m.Groups[7].Value == "-" ? -offset : offset };
+        return true;
     }
 
     public static float[] Numbers(ArrayToken a) => a == null ? null : a.Data.Select(t => (float)((t as NumericToken)?.Double ?? 0)).ToArray();
@@ -231,6 +305,15 @@ class PageObj : Obj
         var v = points.Select(Unturn).ToList();
         if (v.Count == 0) return default;
         return new Rect { left = v.Min(q => q.x), bottom = v.Min(q => q.y), right = v.Max(q => q.x), top = v.Max(q => q.y) };
+    }
+
+    public int nextAnnotation;
+
+    public IntPtr NextAnnotation()
+    {
+        var annots = doc.Get<ArrayToken>(page.Dictionary, "Annots");
+        if (annots == null || nextAnnotation >= annots.Length) return IntPtr.Zero;
+        return Lend(new AnnotObj { doc = doc, dict = doc.Resolve(annots[nextAnnotation++]) as DictionaryToken });
     }
 
     public Rect Box(string name)
@@ -346,6 +429,18 @@ static class DocumentExports
             .Where(cs => cs?.name == "Separation" || cs?.name == "DeviceN").SelectMany(cs => cs.colorants).ToList();
         return names?.Count > 0 ? p.Uni(string.Join(", ", names)) : IntPtr.Zero;
     }
+
+    [UnmanagedCallersOnly(EntryPoint = "ExpaPageGetFirstAnnotation")]
+    static IntPtr GetFirstAnnotation(IntPtr h)
+    {
+        var p = Obj.From<PageObj>(h);
+        if (p == null) return IntPtr.Zero;
+        p.nextAnnotation = 0;
+        return p.NextAnnotation();
+    }
+
+    [UnmanagedCallersOnly(EntryPoint = "ExpaPageGetNextAnnotation")]
+    static IntPtr GetNextAnnotation(IntPtr h) => Obj.From<PageObj>(h)?.NextAnnotation() ?? IntPtr.Zero;
 
     [UnmanagedCallersOnly(EntryPoint = "ExpaPageGetDocument")]
     static IntPtr GetDocument(IntPtr h)
