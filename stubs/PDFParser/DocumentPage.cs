@@ -68,6 +68,21 @@ class Obj
         }
     }
 
+    /// <summary>Writes data to the file named by a UTF-16 string: 1 when it is written, else 0.</summary>
+    public static int WriteFile(IntPtr fileName, byte[] data)
+    {
+        if (data == null || fileName == IntPtr.Zero) return 0;
+        try
+        {
+            System.IO.File.WriteAllBytes(Marshal.PtrToStringUni(fileName), data);
+            return 1;
+        }
+        catch (Exception)
+        {
+            return 0;
+        }
+    }
+
     /// <summary>A handle to child that this object keeps and the caller must not free.</summary>
     public IntPtr Lend(Obj child)
     {
@@ -121,6 +136,9 @@ class Obj
 class Doc : Obj
 {
     public PdfDocument pdf;
+    public List<OutlineObj> outline;
+    public List<FileObj> files;
+    public int nextOutline, nextFile;
     readonly Dictionary<int, PageObj> pages = new();
 
     public IToken Resolve(IToken t)

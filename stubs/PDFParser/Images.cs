@@ -383,21 +383,8 @@ static class ImageExports
     }
 
     [UnmanagedCallersOnly(EntryPoint = "ExpaImageStoreW")]
-    static int StoreW(IntPtr h, IntPtr fileName, int compression)
-    {
-        string file = Marshal.PtrToStringUni(fileName);
-        var data = Obj.From<ImageObj>(h)?.Encode(System.IO.Path.GetExtension(file), compression);
-        if (data == null) return 0;
-        try
-        {
-            System.IO.File.WriteAllBytes(file, data);
-            return 1;
-        }
-        catch (Exception)
-        {
-            return 0;
-        }
-    }
+    static int StoreW(IntPtr h, IntPtr fileName, int compression) =>
+        Obj.From<ImageObj>(h) is { } im && fileName != IntPtr.Zero ? Obj.WriteFile(fileName, im.Encode(System.IO.Path.GetExtension(Marshal.PtrToStringUni(fileName)), compression)) : 0;
 
     [UnmanagedCallersOnly(EntryPoint = "ExpaImageStoreInMemoryW")]
     static int StoreInMemoryW(IntPtr h, IntPtr extension, int compression)
