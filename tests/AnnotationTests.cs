@@ -6,7 +6,7 @@ namespace Talvodor.PdfExtract.Tests
     {
         static Document Open()
         {
-            string path = PdfFile.Write(
+            return PdfFile.Open(
                 "<< /Type /Catalog /Pages 2 0 R /Dests << /second [4 0 R /Fit] >> >>",
                 "<< /Type /Pages /Kids [3 0 R 4 0 R] /Count 2 /MediaBox [0 0 600 800] >>",
                 "<< /Type /Page /Parent 2 0 R /Annots [5 0 R 6 0 R 7 0 R 8 0 R 9 0 R] >>",
@@ -17,9 +17,6 @@ namespace Talvodor.PdfExtract.Tests
                 "<< /Type /Annot /Subtype /Highlight /Rect [100 200 300 220] /QuadPoints [100 220 300 220 100 200 300 200] /C [1 0 0] "
                     + "/M (D:20240315103000+01'00') /T (Reviewer) /Subj (Check) /NM (hl-1) /Contents (Look here) /F 4 >>",
                 "<< /Type /Annot /Subtype /Polygon /Rect [0 0 50 50] /Vertices [0 0 50 0 25 50] >>");
-            var doc = new Document();
-            Assert.True(doc.Open(path, ""));
-            return doc;
         }
 
         [Fact]

@@ -12,7 +12,7 @@ namespace Talvodor.PdfExtract.Tests
 
         static Document Open()
         {
-            string path = PdfFile.Write(
+            return PdfFile.Open(
                 "<< /Type /Catalog /Pages 2 0 R /DPartRoot << /Type /DPartRoot /RecordLevel 1 /NodeNameList [/Root /Record] /DPartRootNode 6 0 R >> >>",
                 "<< /Type /Pages /Kids [3 0 R 4 0 R 5 0 R] /Count 3 /MediaBox [0 0 600 800] >>",
                 "<< /Type /Page /Parent 2 0 R >>",
@@ -24,9 +24,6 @@ namespace Talvodor.PdfExtract.Tests
                     + "/Label <FEFF00DC0062> /Sizes [1 2 3] /Owner 9 0 R /Data 10 0 R >> >>",
                 "<< /Name (Ann) >>",
                 PdfFile.Stream("", Payload, true));
-            var doc = new Document();
-            Assert.True(doc.Open(path, ""));
-            return doc;
         }
 
         [Fact]
@@ -88,8 +85,7 @@ namespace Talvodor.PdfExtract.Tests
         [Fact]
         public void DocumentWithoutDPartsHasNoRoot()
         {
-            using var doc = new Document();
-            Assert.True(doc.Open(PdfFile.Write("<< /Type /Catalog /Pages 2 0 R >>", "<< /Type /Pages /Kids [] /Count 0 >>"), ""));
+            using var doc = PdfFile.Open("<< /Type /Catalog /Pages 2 0 R >>", "<< /Type /Pages /Kids [] /Count 0 >>");
             Assert.Null(doc.DPartRoot);
         }
     }

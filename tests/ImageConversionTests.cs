@@ -13,7 +13,7 @@ namespace Talvodor.PdfExtract.Tests
 
         static Document Open()
         {
-            string path = PdfFile.Write(
+            return PdfFile.Open(
                 "<< /Type /Catalog /Pages 2 0 R >>",
                 "<< /Type /Pages /Kids [3 0 R 9 0 R 11 0 R] /Count 3 /MediaBox [0 0 600 800] /Resources << /Font << /F1 13 0 R >> >> >>",
                 "<< /Type /Page /Parent 2 0 R /Contents 4 0 R /Resources << /XObject << /I 5 0 R /K 6 0 R /R 7 0 R /G 8 0 R >> "
@@ -29,9 +29,6 @@ namespace Talvodor.PdfExtract.Tests
                 PdfFile.Stream("", "0.5 g BT /F1 12 Tf 10 10 Td (Gray) Tj ET 0.2 G 0 0 50 50 re S"),
                 "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>",
                 "<< /FunctionType 2 /Domain [0 1] /C0 [0 0 0 0] /C1 [0 0 1 0] /N 1 >>");
-            var doc = new Document();
-            Assert.True(doc.Open(path, ""));
-            return doc;
         }
 
         static Image[] Images(Document doc)

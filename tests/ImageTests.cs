@@ -10,7 +10,7 @@ namespace Talvodor.PdfExtract.Tests
 
         static Document Open()
         {
-            string path = PdfFile.Write(
+            return PdfFile.Open(
                 "<< /Type /Catalog /Pages 2 0 R >>",
                 "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
                 "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 600 800] /Resources << /XObject << /A 5 0 R /B 6 0 R /C 7 0 R >> >> /Contents 4 0 R >>",
@@ -20,9 +20,6 @@ namespace Talvodor.PdfExtract.Tests
                 PdfFile.Stream("/Type /XObject /Subtype /Image /Width 8 /Height 1 /BitsPerComponent 1 /ColorSpace /DeviceGray", new byte[] { 0xA5 }),
                 PdfFile.Stream("/Type /XObject /Subtype /Image /Width 2 /Height 1 /BitsPerComponent 8 /ColorSpace /DeviceGray", new byte[] { 0x80, 0xFF }),
                 PdfFile.Stream("/Type /XObject /Subtype /Image /Width 4 /Height 2 /BitsPerComponent 8 /ColorSpace [/Separation /Spot /DeviceCMYK << /FunctionType 2 /Domain [0 1] /C0 [0 0 0 0] /C1 [0 1 0 0] /N 1 >>]", new byte[8]));
-            var doc = new Document();
-            Assert.True(doc.Open(path, ""));
-            return doc;
         }
 
         [Fact]

@@ -10,7 +10,7 @@ namespace Talvodor.PdfExtract.Tests
 
         static Document Open()
         {
-            string path = PdfFile.Write(
+            return PdfFile.Open(
                 "<< /Type /Catalog /Pages 2 0 R /Outlines 5 0 R /Names << /EmbeddedFiles << /Names [(a) 9 0 R (b) 11 0 R] >> >> /Collection << /D (b) >> >>",
                 "<< /Type /Pages /Kids [3 0 R 4 0 R] /Count 2 /MediaBox [0 0 600 800] >>",
                 "<< /Type /Page /Parent 2 0 R /Annots [<< /Subtype /FileAttachment /Rect [0 0 9 9] /FS 11 0 R >> << /Subtype /Link /Rect [0 0 9 9] >>] >>",
@@ -23,9 +23,6 @@ namespace Talvodor.PdfExtract.Tests
                 PdfFile.Stream("/Type /EmbeddedFile /Subtype /text#2Fplain /Params << /CreationDate (D:20230102030405Z) /ModDate (D:20230203000000-05'30') /CheckSum <0102ABCD> >>", Report, true),
                 "<< /Type /Filespec /F (notes.txt) /EF << /F 12 0 R >> >>",
                 PdfFile.Stream("/Type /EmbeddedFile", Notes));
-            var doc = new Document();
-            Assert.True(doc.Open(path, ""));
-            return doc;
         }
 
         [Fact]
@@ -40,8 +37,7 @@ namespace Talvodor.PdfExtract.Tests
             Assert.Equal(new[] { 1, 0, -2 }, new[] { intro.Count, child.Count, end.Count });
             Assert.Equal(new[] { 1, 2, 2 }, new[] { intro.Dest.PageNo, child.Dest.PageNo, end.Dest.PageNo });
 
-            using var plain = new Document();
-            Assert.True(plain.Open(PdfFile.Write("<< /Type /Catalog /Pages 2 0 R >>", "<< /Type /Pages /Kids [] /Count 0 >>"), ""));
+            using var plain = PdfFile.Open("<< /Type /Catalog /Pages 2 0 R >>", "<< /Type /Pages /Kids [] /Count 0 >>");
             Assert.Null(plain.GetFirstOutlineItem());
         }
 

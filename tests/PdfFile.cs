@@ -33,6 +33,14 @@ namespace Talvodor.PdfExtract.Tests
             return path;
         }
 
+        /// <summary>The written PDF, opened.</summary>
+        public static Document Open(params string[] objects)
+        {
+            var doc = new Document();
+            Xunit.Assert.True(doc.Open(Write(objects), ""));
+            return doc;
+        }
+
         /// <summary>A stream object with the given dictionary entries; Flate compresses the data.</summary>
         public static string Stream(string entries, byte[] data, bool flate = false)
         {

@@ -12,16 +12,13 @@ namespace Talvodor.PdfExtract.Tests
             string content = "BT /F1 12 Tf 100 700 Td (Hello) Tj ET "
                 + "BT /F1 20 Tf 0 1 -1 0 300 100 Tm (Up) Tj ET "
                 + "BT /F1 10 Tf 50 50 Td [(A) -500 (B)] TJ ET";
-            string path = PdfFile.Write(
+            return PdfFile.Open(
                 "<< /Type /Catalog /Pages 2 0 R >>",
                 "<< /Type /Pages /Kids [3 0 R 6 0 R] /Count 2 /MediaBox [0 0 612 792] >>",
                 "<< /Type /Page /Parent 2 0 R /Resources << /Font << /F1 5 0 R >> >> /Contents 4 0 R >>",
                 PdfFile.Stream("", content),
                 "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>",
                 "<< /Type /Page /Parent 2 0 R >>");
-            var doc = new Document();
-            Assert.True(doc.Open(path, ""));
-            return doc;
         }
 
         [Fact]
@@ -66,6 +63,22 @@ namespace Talvodor.PdfExtract.Tests
             Assert.True(k[1].x - k[0].x > 6.67f + 4.9f);
 
             Assert.Null(content.GetNextText());
+        }
+
+        [Fact]
+        public void TurnsPositionsOfRotatedPageBack()
+        {
+            using var doc = PdfFile.Open(
+                "<< /Type /Catalog /Pages 2 0 R >>",
+                "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+                "<< /Type /Page /Parent 2 0 R /MediaBox [10 20 610 820] /CropBox [30 40 500 700] /Rotate 90 /Resources << /Font << /F1 5 0 R >> >> /Contents 4 0 R >>",
+                PdfFile.Stream("", "BT /F1 12 Tf 100 200 Td (Hi) Tj ET"),
+                "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>");
+            using var page = doc.GetPage(1);
+            using var text = page.Content.GetNextText();
+            Assert.Equal(100, text.Position[0].x, 2);
+            Assert.Equal(200, text.Position[0].y, 2);
+            Assert.Equal(0, text.Rotation, 3);
         }
 
         [Fact]

@@ -68,13 +68,7 @@ static class AnnotationExports
     static IntPtr GetSubtype(IntPtr h) => Obj.From<AnnotObj>(h) is { } a ? a.Utf8(a.Subtype) : IntPtr.Zero;
 
     [UnmanagedCallersOnly(EntryPoint = "ExpaAnnotationGetDate2")]
-    static unsafe int GetDate2(IntPtr h, Date* date)
-    {
-        var a = Obj.From<AnnotObj>(h);
-        if (a == null || date == null || !Doc.ParseDate(a.doc.TextString(a.doc.Get<IToken>(a.dict, "M")), out var d)) return 0;
-        *date = d;
-        return 1;
-    }
+    static unsafe int GetDate2(IntPtr h, Date* date) => Obj.From<AnnotObj>(h) is { } a ? a.doc.ParseDate(a.doc.Get<IToken>(a.dict, "M"), date) : 0;
 
     [UnmanagedCallersOnly(EntryPoint = "ExpaAnnotationGetRect2")]
     static unsafe int GetRect2(IntPtr h, Rect* rect)

@@ -257,17 +257,17 @@ class Doc : Obj
         return PdfDocEncoding.TryConvertBytesToString(b, out var s) ? s : System.Text.Encoding.Latin1.GetString(b);
     }
 
-    /// <summary>A date string D:YYYYMMDDHHmmSSOHH'mm' into a Date; false when it is none.</summary>
-    public static bool ParseDate(string text, out Date date)
+    /// <summary>Writes a date string D:YYYYMMDDHHmmSSOHH'mm' into date: 1, or 0 when t holds none.</summary>
+    public unsafe int ParseDate(IToken t, Date* date)
     {
-        date = default;
-        if (text == null) return false;
+        string text = TextString(t);
+        if (text == null || date == null) return 0;
         var m = System.Text.RegularExpressions.Regex.Match(text, @"^(?:D:)?(\d{4})(\d{2})?(\d{2})?(\d{2})?(\d{2})?(\d{2})?(?:([+\-Z])(\d{2})?'?(\d{2})?'?)?");
-        if (!m.Success) return false;
+        if (!m.Success) return 0;
         int Part(int i, int fallback) => m.Groups[i].Success ? int.Parse(m.Groups[i].Value) : fallback;
         int offset = Part(8, 0) * 60 + Part(9, 0);
-        date = new Date { year = Part(1, 0), month = Part(2, 1), day = Part(3, 1), hour = Part(4, 0), minute = Part(5, 0), second = Part(6, 0), tzOffset = m.Groups[7].Value == "-" ? -offset : offset };
-        return true;
+        *date = new Date { year = Part(1, 0), month = Part(2, 1), day = Part(3, 1), hour = Part(4, 0), minute = Part(5, 0), second = Part(6, 0), tzOffset = m.Groups[7].Value == "-" ? -offset : offset };
+        return 1;
     }
 
     public static float[] Numbers(ArrayToken a) => a == null ? null : a.Data.Select(t => (float)((t as NumericToken)?.Double ?? 0)).ToArray();

@@ -118,13 +118,7 @@ static class OutlineFileExports
     [UnmanagedCallersOnly(EntryPoint = "ExpaEFGetModDateW")]
     static IntPtr GetModDateW(IntPtr h) => Text(h, f => f.Param("ModDate"));
 
-    static unsafe int Date(IntPtr h, Date* date, string key)
-    {
-        var f = Obj.From<FileObj>(h);
-        if (f == null || date == null || !Doc.ParseDate(f.doc.TextString(f.Param(key)), out var d)) return 0;
-        *date = d;
-        return 1;
-    }
+    static unsafe int Date(IntPtr h, Date* date, string key) => Obj.From<FileObj>(h) is { } f ? f.doc.ParseDate(f.Param(key), date) : 0;
 
     [UnmanagedCallersOnly(EntryPoint = "ExpaEFGetCreationDate2")]
     static unsafe int GetCreationDate2(IntPtr h, Date* date) => Date(h, date, "CreationDate");
