@@ -180,12 +180,20 @@ class Doc : Obj
         }
     }
 
+    /// <summary>Opens the file in place of what was open before; throws when it can't.</summary>
+    public void Open(string fileName, string password)
+    {
+        var opened = PdfDocument.Open(fileName, new ParsingOptions { Password = password });
+        (pdf, outline, files, pageNumbers) = (opened, null, null, null);
+        pages.Clear();
+    }
+
     public DictionaryToken Catalog => pdf.Structure.Catalog.CatalogDictionary;
 
     public PageObj Page(int no)
     {
         if (pdf == null || no < 1 || no > pdf.NumberOfPages) return null;
-        if (!pages.TryGetValue(no, out var p)) pages[no] = p = new PageObj { doc = this, page = pdf.GetPage(no), no = no };
+        if (!pages.TryGetValue(no, out var p)) pages[no] = p = new PageObj { doc = this, page = pdf.GetPage(no) };
         return p;
     }
 
@@ -284,7 +292,6 @@ class PageObj : Obj
 {
     public Doc doc;
     public UglyToad.PdfPig.Content.Page page;
-    public int no;
 
     /// <summary>An entry of the page dictionary, else of the page tree above it.</summary>
     public T Inherited<T>(string key) where T : class, IToken
@@ -363,7 +370,7 @@ static class DocumentExports
         if (d == null || fileName == IntPtr.Zero) return 0;
         try
         {
-            d.pdf = PdfDocument.Open(Marshal.PtrToStringUni(fileName), new ParsingOptions { Password = Marshal.PtrToStringUni(password) });
+            d.Open(Marshal.PtrToStringUni(fileName), Marshal.PtrToStringUni(password));
             return 1;
         }
         catch (Exception)

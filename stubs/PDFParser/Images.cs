@@ -5,7 +5,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using UglyToad.PdfPig.Core;
 using UglyToad.PdfPig.Graphics.Operations;
-using UglyToad.PdfPig.Graphics.Operations.InlineImages;
 using UglyToad.PdfPig.Tokens;
 
 namespace PDFParser;
@@ -130,7 +129,7 @@ class ImageObj : Obj
         return images;
     }
 
-    public static readonly Dictionary<string, int> Filters = new()
+    static readonly Dictionary<string, int> Filters = new()
     {
         ["FlateDecode"] = 1, ["Fl"] = 1, ["LZWDecode"] = 2, ["LZW"] = 2, ["RunLengthDecode"] = 3, ["RL"] = 3,
         ["CCITTFaxDecode"] = 4, ["CCF"] = 4, ["JBIG2Decode"] = 5, ["DCTDecode"] = 6, ["DCT"] = 6, ["JPXDecode"] = 7,
