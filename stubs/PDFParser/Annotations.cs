@@ -95,12 +95,7 @@ static class AnnotationExports
     }
 
     [UnmanagedCallersOnly(EntryPoint = "ExpaAnnotationGetDestination")]
-    static IntPtr GetDestination(IntPtr h)
-    {
-        var a = Obj.From<AnnotObj>(h);
-        var dest = a?.doc.Destination(a.dict);
-        return dest == null ? IntPtr.Zero : a.Lend(new DestObj { pageNo = a.doc.DestinationPage(dest) });
-    }
+    static IntPtr GetDestination(IntPtr h) => Obj.From<AnnotObj>(h) is { } a ? a.doc.LendDestination(a, a.dict) : IntPtr.Zero;
 
     [UnmanagedCallersOnly(EntryPoint = "ExpaAnnotationGetVertices")]
     static IntPtr GetVertices(IntPtr h) => Obj.From<AnnotObj>(h) is { } a ? a.Sized(Doc.Numbers(a.doc.Get<ArrayToken>(a.dict, "Vertices"))) : IntPtr.Zero;

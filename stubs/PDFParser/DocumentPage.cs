@@ -240,6 +240,13 @@ class Doc : Obj
         return dest ?? (Get<NameToken>(action, "S")?.Data == "GoTo" ? Get<IToken>(action, "D") : null);
     }
 
+    /// <summary>A handle that owner lends to where dict leads, zero when it leads nowhere.</summary>
+    public IntPtr LendDestination(Obj owner, IToken dict)
+    {
+        var dest = Destination(dict);
+        return dest == null ? IntPtr.Zero : owner.Lend(new DestObj { pageNo = DestinationPage(dest) });
+    }
+
     /// <summary>The page a destination points at: an explicit one, or a name the catalog's /Dests or /Names /Dests resolves.</summary>
     public int DestinationPage(IToken dest)
     {

@@ -80,12 +80,7 @@ static class OutlineFileExports
     static int GetCount(IntPtr h) => Obj.From<OutlineObj>(h) is { } o ? (int)(o.doc.Get<NumericToken>(o.dict, "Count")?.Int ?? 0) : 0;
 
     [UnmanagedCallersOnly(EntryPoint = "ExpaOutlineItemGetDest")]
-    static IntPtr GetDest(IntPtr h)
-    {
-        var o = Obj.From<OutlineObj>(h);
-        var dest = o?.doc.Destination(o.dict);
-        return dest == null ? IntPtr.Zero : o.Lend(new DestObj { pageNo = o.doc.DestinationPage(dest) });
-    }
+    static IntPtr GetDest(IntPtr h) => Obj.From<OutlineObj>(h) is { } o ? o.doc.LendDestination(o, o.dict) : IntPtr.Zero;
 
     [UnmanagedCallersOnly(EntryPoint = "ExpaOutlineItemGetTitleW")]
     static IntPtr GetTitleW(IntPtr h) => Obj.From<OutlineObj>(h) is { } o ? o.Uni(o.doc.TextString(o.doc.Get<IToken>(o.dict, "Title"))) : IntPtr.Zero;
