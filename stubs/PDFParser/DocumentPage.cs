@@ -331,10 +331,10 @@ class PageObj : Obj
         return new Vec { x = (float)(x + crop.Left), y = (float)(y + crop.Bottom) };
     }
 
-    /// <summary>The smallest upright rectangle in default user space holding the given points of PdfPig's view.</summary>
-    public Rect Bounds(IEnumerable<PdfPoint> points)
+    /// <summary>The smallest upright rectangle holding the given points of default user space.</summary>
+    public static Rect Bounds(IEnumerable<Vec> points)
     {
-        var v = points.Select(Unturn).ToList();
+        var v = points.ToList();
         if (v.Count == 0) return default;
         return new Rect { left = v.Min(q => q.x), bottom = v.Min(q => q.y), right = v.Max(q => q.x), top = v.Max(q => q.y) };
     }

@@ -122,7 +122,7 @@ class ImageObj : Obj
                 };
             }
             var b = pdfImage.Bounds;
-            im.placement = p.Bounds(new[] { b.BottomLeft, b.BottomRight, b.TopRight, b.TopLeft });
+            im.placement = PageObj.Bounds(new[] { b.BottomLeft, b.BottomRight, b.TopRight, b.TopLeft }.Select(p.Unturn));
             images.Add(im);
         }
 #pragma warning restore CS0618

@@ -85,11 +85,11 @@ class TextObj : Obj
                 t.width = MathF.Sqrt(dx * dx + dy * dy);
                 t.rotation = MathF.Atan2(dy, dx);
                 t.fontSize = (float)run[0].FontSize;
-                var corners = run.Select(l => l.GlyphRectangleLoose).SelectMany(g => new[] { g.BottomLeft, g.BottomRight, g.TopRight, g.TopLeft }).ToList();
-                t.box = p.Bounds(corners);
+                var corners = run.Select(l => l.GlyphRectangleLoose).SelectMany(g => new[] { g.BottomLeft, g.BottomRight, g.TopRight, g.TopLeft }).Select(p.Unturn).ToList();
+                t.box = PageObj.Bounds(corners);
                 // The run's box along its baseline: how far the glyphs reach below and above it.
                 float ux = MathF.Cos(t.rotation), uy = MathF.Sin(t.rotation);
-                var across = corners.Select(p.Unturn).Select(c => -(c.x - start.x) * uy + (c.y - start.y) * ux).ToList();
+                var across = corners.Select(c => -(c.x - start.x) * uy + (c.y - start.y) * ux).ToList();
                 float low = across.Min(), high = across.Max();
                 Vec At(Vec v, float n) => new Vec { x = v.x - uy * n, y = v.y + ux * n };
                 t.quad = new[] { At(start, low), At(end, low), At(end, high), At(start, high) };
