@@ -11,6 +11,10 @@ namespace Talvodor.PdfExtract.Tests
     {
         static string Image(string entries, byte[] samples) => PdfFile.Stream("/Type /XObject /Subtype /Image /BitsPerComponent 8 " + entries, samples);
 
+        /// <summary>A 16x16 baseline JPEG of the one colour (200, 100, 50).</summary>
+        static readonly byte[] Jpeg = Convert.FromBase64String(
+            "/9j/4AAQSkZJRgABAQAAAQABAAD/2wBDAAMCAgMCAgMDAwMEAwMEBQgFBQQEBQoHBwYIDAoMDAsKCwsNDhIQDQ4RDgsLEBYQERMUFRUVDA8XGBYUGBIUFRT/2wBDAQMEBAUEBQkFBQkUDQsNFBQUFBQUFBQUFBQUFBQUFBQUFBQUFBQUFBQUFBQUFBQUFBQUFBQUFBQUFBQUFBQUFBT/wAARCAAQABADASIAAhEBAxEB/8QAFQABAQAAAAAAAAAAAAAAAAAAAAT/xAAUEAEAAAAAAAAAAAAAAAAAAAAA/8QAFQEBAQAAAAAAAAAAAAAAAAAABwj/xAAUEQEAAAAAAAAAAAAAAAAAAAAA/9oADAMBAAIRAxEAPwCQAHqQf//Z");
+
         static Document Open()
         {
             return PdfFile.Open(
@@ -84,6 +88,28 @@ namespace Talvodor.PdfExtract.Tests
 
             Assert.False(rgb.Store(Path.GetTempFileName() + ".jpg", PDFCompression.DCT));
             Assert.False(rgb.Store(Path.GetTempFileName() + ".xyz", PDFCompression.Flate));
+        }
+
+        [Fact]
+        public void DecodesJpegImages()
+        {
+            using var doc = PdfFile.Open(
+                "<< /Type /Catalog /Pages 2 0 R >>",
+                "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+                "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 200 200] /Resources << /XObject << /Im1 5 0 R >> >> /Contents 4 0 R >>",
+                PdfFile.Stream("", "q 144 0 0 144 20 20 cm /Im1 Do Q"),
+                Image("/Width 16 /Height 16 /ColorSpace /DeviceRGB /Filter /DCTDecode", Jpeg));
+            using var page = doc.GetPage(1);
+            using var content = page.Content;
+            using var image = content.GetNextImage();
+            Assert.Equal(PDFCompression.DCT, image.Compression);
+            Assert.Equal(16 * 16 * 3, image.Samples.Length);
+            Assert.All(image.Samples.Select((b, i) => Math.Abs(b - new[] { 200, 100, 50 }[i % 3])), d => Assert.InRange(d, 0, 3));
+            string jpg = Path.GetTempFileName() + ".jpg";
+            Assert.True(image.Store(jpg, PDFCompression.DCT));
+            Assert.Equal(Jpeg, File.ReadAllBytes(jpg));
+            Assert.True(image.ConvertToRGB());
+            Assert.True(image.StoreInMemory(".png", PDFCompression.Flate));
         }
 
         [Fact]

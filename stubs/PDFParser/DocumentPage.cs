@@ -6,6 +6,7 @@ using System.Runtime.InteropServices;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Core;
 using UglyToad.PdfPig.Filters;
+using UglyToad.PdfPig.Filters.Dct.JpegLibrary;
 using UglyToad.PdfPig.Tokens;
 
 namespace PDFParser;
@@ -132,6 +133,21 @@ class Obj
     public IntPtr Sized<T>(T[] v) where T : unmanaged => v == null ? IntPtr.Zero : Struct(new ByteArray { data = Items(v), size = v.Length });
 }
 
+/// <summary>PdfPig's own filters, with a JPEG decoder in place of its DCT filter, which decodes nothing.</summary>
+sealed class FilterProvider : IFilterProvider
+{
+    public static readonly FilterProvider Instance = new();
+    static readonly IFilter Dct = new JpegLibraryDctDecodeFilter();
+
+    static IReadOnlyList<IFilter> WithDct(IReadOnlyList<IFilter> filters) => filters.Select(f => f is DctDecodeFilter ? Dct : f).ToList();
+
+    public IReadOnlyList<IFilter> GetFilters(DictionaryToken dictionary) => WithDct(DefaultFilterProvider.Instance.GetFilters(dictionary));
+
+    public IReadOnlyList<IFilter> GetNamedFilters(IReadOnlyList<NameToken> names) => WithDct(DefaultFilterProvider.Instance.GetNamedFilters(names));
+
+    public IReadOnlyList<IFilter> GetAllFilters() => WithDct(DefaultFilterProvider.Instance.GetAllFilters());
+}
+
 /// <summary>Reads of the file's objects: references resolved, entries looked up.</summary>
 class Doc : Obj
 {
@@ -170,7 +186,7 @@ class Doc : Obj
             case StreamToken s:
                 try
                 {
-                    return s.Decode(DefaultFilterProvider.Instance).ToArray();
+                    return s.Decode(FilterProvider.Instance).ToArray();
                 }
                 catch (Exception)
                 {
@@ -183,7 +199,7 @@ class Doc : Obj
     /// <summary>Opens the file in place of what was open before; throws when it can't.</summary>
     public void Open(string fileName, string password)
     {
-        var opened = PdfDocument.Open(fileName, new ParsingOptions { Password = password });
+        var opened = PdfDocument.Open(fileName, new ParsingOptions { Password = password, FilterProvider = FilterProvider.Instance });
         (pdf, outline, files, pageNumbers) = (opened, null, null, null);
         pages.Clear();
     }
