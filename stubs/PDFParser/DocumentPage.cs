@@ -7,6 +7,9 @@ using UglyToad.PdfPig;
 using UglyToad.PdfPig.Core;
 using UglyToad.PdfPig.Filters;
 using UglyToad.PdfPig.Filters.Dct.JpegLibrary;
+using UglyToad.PdfPig.Graphics;
+using UglyToad.PdfPig.Graphics.Operations;
+using UglyToad.PdfPig.Parser;
 using UglyToad.PdfPig.Tokens;
 
 namespace PDFParser;
@@ -328,6 +331,36 @@ class PageObj : Obj
         }
         return null;
     }
+
+    /// <summary>
+    /// The page's operations in paint order, a form XObject's own standing after its Do. Each
+    /// comes with the /XObject resources that its names are looked up in, innermost first.
+    /// </summary>
+    public List<(IGraphicsStateOperation op, DictionaryToken[] xobjects)> Painted()
+    {
+        var painted = new List<(IGraphicsStateOperation, DictionaryToken[])>();
+        var options = new ParsingOptions();
+        void Walk(IEnumerable<IGraphicsStateOperation> ops, DictionaryToken[] xobjects, int depth)
+        {
+            foreach (var op in ops)
+            {
+                painted.Add((op, xobjects));
+                if (op is InvokeNamedXObject x && depth < 64 && doc.Resolve(XObject(xobjects, x.Name)) is StreamToken form
+                    && doc.Get<NameToken>(form.StreamDictionary, "Subtype")?.Data == "Form" && doc.Data(form) is { } data)
+                {
+                    var parser = new PageContentParser(ReflectionGraphicsStateOperationFactory.Instance, new StackDepthGuard(options.MaxStackDepth), true);
+                    var inner = doc.Get<DictionaryToken>(doc.Get<DictionaryToken>(form.StreamDictionary, "Resources"), "XObject");
+                    Walk(parser.Parse(page.Number, new MemoryInputBytes(data), options.Logger), xobjects.Prepend(inner).ToArray(), depth + 1);
+                }
+            }
+        }
+        Walk(page.Operations, new[] { doc.Get<DictionaryToken>(Inherited<DictionaryToken>("Resources"), "XObject") }, 0);
+        return painted;
+    }
+
+    /// <summary>What a Do names, as it stands in the innermost of the resources that holds it.</summary>
+    public static IToken XObject(DictionaryToken[] xobjects, NameToken name) =>
+        xobjects.Select(d => d != null && d.TryGet(name, out var t) ? t : null).FirstOrDefault(t => t != null);
 
     /// <summary>
     /// Turns a point of PdfPig's view of the page, which starts at the crop box's lower left and

@@ -94,15 +94,14 @@ class ImageObj : Obj
     }
 
     /// <summary>
-    /// The page's images in the order they are painted. PdfPig gives their placement and the
-    /// inline ones; the XObjects are read from the file, in the order of the Do operators.
+    /// The page's images in the order they are painted, those of its forms too. PdfPig gives
+    /// their placement and the inline ones; the XObjects are read from the file, in the order
+    /// of the Do operators.
     /// </summary>
     public static List<ImageObj> OfPage(PageObj p)
     {
         var doc = p.doc;
-        var xobjects = doc.Get<DictionaryToken>(p.Inherited<DictionaryToken>("Resources"), "XObject");
-        var painted = p.page.Operations.OfType<InvokeNamedXObject>()
-            .Select(op => xobjects != null && xobjects.TryGet(op.Name, out var t) ? t : null)
+        var painted = p.Painted().Select(o => o.op is InvokeNamedXObject x ? PageObj.XObject(o.xobjects, x.Name) : null)
             .Where(t => doc.Get<NameToken>(t, "Subtype")?.Data == "Image").ToList();
         var images = new List<ImageObj>();
         int next = 0;

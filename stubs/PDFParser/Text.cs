@@ -62,14 +62,14 @@ class TextObj : Obj
     }
 
     /// <summary>
-    /// One run for each text-showing operator of the page, in content order. PdfPig numbers
-    /// the operators that showed text from 1 in each letter's TextSequence.
+    /// One run for each text-showing operator of the page and its forms, in paint order. PdfPig
+    /// numbers the operators that showed text from 1 in each letter's TextSequence.
     /// </summary>
     public static List<TextObj> Runs(PageObj p)
     {
         var letters = p.page.Letters.ToLookup(l => l.TextSequence);
         var runs = new List<TextObj>();
-        foreach (var op in p.page.Operations)
+        foreach (var (op, _) in p.Painted())
         {
             var raw = Raw(op);
             if (raw == null) continue;
