@@ -332,30 +332,34 @@ class PageObj : Obj
         return null;
     }
 
+    List<(IGraphicsStateOperation op, DictionaryToken[] xobjects)> painted;
+
     /// <summary>
     /// The page's operations in paint order, a form XObject's own standing after its Do. Each
     /// comes with the /XObject resources that its names are looked up in, innermost first.
+    /// Read once a page: its text runs, its images and its color all walk the same list.
     /// </summary>
     public List<(IGraphicsStateOperation op, DictionaryToken[] xobjects)> Painted()
     {
-        var painted = new List<(IGraphicsStateOperation, DictionaryToken[])>();
+        if (painted != null) return painted;
+        var walked = new List<(IGraphicsStateOperation, DictionaryToken[])>();
         var options = new ParsingOptions();
+        var parser = new PageContentParser(ReflectionGraphicsStateOperationFactory.Instance, new StackDepthGuard(options.MaxStackDepth), true);
         void Walk(IEnumerable<IGraphicsStateOperation> ops, DictionaryToken[] xobjects, int depth)
         {
             foreach (var op in ops)
             {
-                painted.Add((op, xobjects));
+                walked.Add((op, xobjects));
                 if (op is InvokeNamedXObject x && depth < 64 && doc.Resolve(XObject(xobjects, x.Name)) is StreamToken form
-                    && doc.Get<NameToken>(form.StreamDictionary, "Subtype")?.Data == "Form" && doc.Data(form) is { } data)
+                    && doc.Get<NameToken>(form, "Subtype")?.Data == "Form" && doc.Data(form) is { } data)
                 {
-                    var parser = new PageContentParser(ReflectionGraphicsStateOperationFactory.Instance, new StackDepthGuard(options.MaxStackDepth), true);
-                    var inner = doc.Get<DictionaryToken>(doc.Get<DictionaryToken>(form.StreamDictionary, "Resources"), "XObject");
+                    var inner = doc.Get<DictionaryToken>(doc.Get<DictionaryToken>(form, "Resources"), "XObject");
                     Walk(parser.Parse(page.Number, new MemoryInputBytes(data), options.Logger), xobjects.Prepend(inner).ToArray(), depth + 1);
                 }
             }
         }
         Walk(page.Operations, new[] { doc.Get<DictionaryToken>(Inherited<DictionaryToken>("Resources"), "XObject") }, 0);
-        return painted;
+        return painted = walked;
     }
 
     /// <summary>What a Do names, as it stands in the innermost of the resources that holds it.</summary>
