@@ -294,10 +294,10 @@ namespace Talvodor.PdfExtract
 					return null;
 				}
 				//Create return array
-				PDFVector[] posArray = new PDFVector[StringLength + 1];
-				// StringLength is read again on every loop test, which means one native call per
-				// iteration.
-				for (int i = 0; i < StringLength + 1; i++)
+				PDFVector[] posArray = new PDFVector[ExpaTextGetStringLength(handle) + 1];
+				// Sized from the native Int32 length, since the Int16 StringLength wraps for runs
+				// over 32767 characters.
+				for (int i = 0; i < posArray.Length; i++)
 				{
 					posArray[i] = (PDFVector)Marshal.PtrToStructure(posPtr, typeof(PDFVector));
 					posPtr = new IntPtr(posPtr.ToInt64() + Marshal.SizeOf(typeof(PDFVector)));

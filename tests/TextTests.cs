@@ -82,6 +82,22 @@ namespace Talvodor.PdfExtract.Tests
         }
 
         [Fact]
+        public void GivesEveryPositionOfARunOver32767Characters()
+        {
+            using var doc = PdfFile.Open(
+                "<< /Type /Catalog /Pages 2 0 R >>",
+                "<< /Type /Pages /Kids [3 0 R] /Count 1 /MediaBox [0 0 612 792] >>",
+                "<< /Type /Page /Parent 2 0 R /Resources << /Font << /F1 5 0 R >> >> /Contents 4 0 R >>",
+                PdfFile.Stream("", "BT /F1 1 Tf 10 700 Td (" + new string('a', 33000) + ") Tj ET"),
+                "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>");
+            using var page = doc.GetPage(1);
+            using var text = page.Content.GetNextText();
+            var pos = text.Position;
+            Assert.Equal(33001, pos.Length);
+            Assert.Equal(pos[33000].x - pos[0].x, text.Width, 1);
+        }
+
+        [Fact]
         public void PageWithoutTextEndsAtOnce()
         {
             using var doc = Open();
