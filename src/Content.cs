@@ -54,13 +54,13 @@ namespace Talvodor.PdfExtract
 		/// </summary>
 		public Text GetNextText()
 		{
-			IntPtr swigPtr = ExpaContentGetNextText(handle);
-			if(swigPtr == IntPtr.Zero)
+			IntPtr returnObj = ExpaContentGetNextText(handle);
+			if(returnObj == IntPtr.Zero)
 			{
 				return null;
 			} 
 
-			return new Text(swigPtr);
+			return new Text(returnObj);
 		}
 
 		/// <summary>
@@ -68,13 +68,13 @@ namespace Talvodor.PdfExtract
 		/// </summary>
 		public Image GetNextImage()
 		{
-			IntPtr swigPtr = ExpaContentGetNextImage(handle);
-			if(swigPtr == IntPtr.Zero)
+			IntPtr returnObj = ExpaContentGetNextImage(handle);
+			if(returnObj == IntPtr.Zero)
 			{
 				return null;
 			} 
 
-			return new Image(swigPtr);
+			return new Image(returnObj);
 		}
 
 		#endregion

@@ -91,13 +91,13 @@ namespace Talvodor.PdfExtract
 		{
 			get
 			{
-				IntPtr swigPtr = ExpaDocumentGetDPartRoot(handle);
-				if(swigPtr == IntPtr.Zero)
+				IntPtr returnObj = ExpaDocumentGetDPartRoot(handle);
+				if(returnObj == IntPtr.Zero)
 				{
 					return null;
 				} 
 
-				return new DPartRoot(swigPtr);
+				return new DPartRoot(returnObj);
 			}
 		}
 
@@ -118,13 +118,13 @@ namespace Talvodor.PdfExtract
 		/// </summary>
 		public Page GetPage(int pageNo)
 		{
-			IntPtr swigPtr = ExpaDocumentGetPage(handle, pageNo);
-			if(swigPtr == IntPtr.Zero)
+			IntPtr returnObj = ExpaDocumentGetPage(handle, pageNo);
+			if(returnObj == IntPtr.Zero)
 			{
 				return null;
 			} 
 
-			return new Page(swigPtr);
+			return new Page(returnObj);
 		}
 
 		/// <summary>
@@ -132,24 +132,24 @@ namespace Talvodor.PdfExtract
 		/// </summary>
 		public OutlineItem GetFirstOutlineItem()
 		{
-			IntPtr swigPtr = ExpaDocumentGetFirstOutlineItem(handle);
-			if(swigPtr == IntPtr.Zero)
+			IntPtr returnObj = ExpaDocumentGetFirstOutlineItem(handle);
+			if(returnObj == IntPtr.Zero)
 			{
 				return null;
 			} 
 
-			return new OutlineItem(swigPtr);
+			return new OutlineItem(returnObj);
 		}
 
 		public OutlineItem GetNextOutlineItem()
 		{
-			IntPtr swigPtr = ExpaDocumentGetNextOutlineItem(handle);
-			if(swigPtr == IntPtr.Zero)
+			IntPtr returnObj = ExpaDocumentGetNextOutlineItem(handle);
+			if(returnObj == IntPtr.Zero)
 			{
 				return null;
 			} 
 
-			return new OutlineItem(swigPtr);
+			return new OutlineItem(returnObj);
 		}
 
 		/// <summary>
@@ -157,24 +157,24 @@ namespace Talvodor.PdfExtract
 		/// </summary>
 		public EmbeddedFile GetFirstEmbeddedFile()
 		{
-			IntPtr swigPtr = ExpaDocumentGetFirstEmbeddedFile(handle);
-			if(swigPtr == IntPtr.Zero)
+			IntPtr returnObj = ExpaDocumentGetFirstEmbeddedFile(handle);
+			if(returnObj == IntPtr.Zero)
 			{
 				return null;
 			} 
 
-			return new EmbeddedFile(swigPtr);
+			return new EmbeddedFile(returnObj);
 		}
 
 		public EmbeddedFile GetNextEmbeddedFile()
 		{
-			IntPtr swigPtr = ExpaDocumentGetNextEmbeddedFile(handle);
-			if(swigPtr == IntPtr.Zero)
+			IntPtr returnObj = ExpaDocumentGetNextEmbeddedFile(handle);
+			if(returnObj == IntPtr.Zero)
 			{
 				return null;
 			} 
 
-			return new EmbeddedFile(swigPtr);
+			return new EmbeddedFile(returnObj);
 		}
 
 		#endregion

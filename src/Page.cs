@@ -90,12 +90,11 @@ namespace Talvodor.PdfExtract
 		{
 			get
 			{
-				Pdf.PDFRect SwigWrapResult;
-				SwigWrapResult = new Pdf.PDFRect();
+				Pdf.PDFRect retVal = new Pdf.PDFRect();
 				// The native call's int result is ignored, so a failed read returns the
 				// default-constructed rectangle rather than raising an error.
-				ExpaPageGetArtBox2(handle, ref SwigWrapResult);
-				return SwigWrapResult;
+				ExpaPageGetArtBox2(handle, ref retVal);
+				return retVal;
 			}
 		}
 
@@ -103,10 +102,9 @@ namespace Talvodor.PdfExtract
 		{
 			get
 			{
-				Pdf.PDFRect SwigWrapResult;
-				SwigWrapResult = new Pdf.PDFRect();
-				ExpaPageGetBleedBox2(handle, ref SwigWrapResult);
-				return SwigWrapResult;
+				Pdf.PDFRect retVal = new Pdf.PDFRect();
+				ExpaPageGetBleedBox2(handle, ref retVal);
+				return retVal;
 			}
 		}
 
@@ -118,13 +116,13 @@ namespace Talvodor.PdfExtract
 		{
 			get
 			{
-				IntPtr swigPtr = ExpaPageGetContent(handle);
-				if(swigPtr == IntPtr.Zero)
+				IntPtr returnObj = ExpaPageGetContent(handle);
+				if(returnObj == IntPtr.Zero)
 				{
 					return null;
 				} 
 
-				return new Content(swigPtr);
+				return new Content(returnObj);
 			}
 		}
 
@@ -132,10 +130,9 @@ namespace Talvodor.PdfExtract
 		{
 			get
 			{
-				Pdf.PDFRect SwigWrapResult;
-				SwigWrapResult = new Pdf.PDFRect();
-				ExpaPageGetCropBox2(handle, ref SwigWrapResult);
-				return SwigWrapResult;
+				Pdf.PDFRect retVal = new Pdf.PDFRect();
+				ExpaPageGetCropBox2(handle, ref retVal);
+				return retVal;
 			}
 		}
 
@@ -147,13 +144,12 @@ namespace Talvodor.PdfExtract
 		{
 			get
 			{
-				System.IntPtr SwigWrapResult;
-				SwigWrapResult = ExpaPageGetDeviceColorantW(handle);
-				if(SwigWrapResult == IntPtr.Zero)
+				IntPtr retObj = ExpaPageGetDeviceColorantW(handle);
+				if(retObj == IntPtr.Zero)
 				{
 					return null;
 				}
-				return Marshal.PtrToStringUni(SwigWrapResult);
+				return Marshal.PtrToStringUni(retObj);
 			}
 		}
 
@@ -172,13 +168,13 @@ namespace Talvodor.PdfExtract
 		{
 			get
 			{
-				IntPtr swigPtr = ExpaPageGetDocument(handle);
-				if(swigPtr == IntPtr.Zero)
+				IntPtr returnObj = ExpaPageGetDocument(handle);
+				if(returnObj == IntPtr.Zero)
 				{
 					return null;
 				} 
 
-				return new Document(swigPtr);
+				return new Document(returnObj);
 			}
 		}
 
@@ -186,10 +182,9 @@ namespace Talvodor.PdfExtract
 		{
 			get
 			{
-				Pdf.PDFRect SwigWrapResult;
-				SwigWrapResult = new Pdf.PDFRect();
-				ExpaPageGetMediaBox2(handle, ref SwigWrapResult);
-				return SwigWrapResult;
+				Pdf.PDFRect retVal = new Pdf.PDFRect();
+				ExpaPageGetMediaBox2(handle, ref retVal);
+				return retVal;
 			}
 		}
 
@@ -207,10 +202,9 @@ namespace Talvodor.PdfExtract
 		{
 			get
 			{
-				Pdf.PDFRect SwigWrapResult;
-				SwigWrapResult = new Pdf.PDFRect();
-				ExpaPageGetTrimBox2(handle, ref SwigWrapResult);
-				return SwigWrapResult;
+				Pdf.PDFRect retVal = new Pdf.PDFRect();
+				ExpaPageGetTrimBox2(handle, ref retVal);
+				return retVal;
 			}
 		}
 
@@ -224,13 +218,13 @@ namespace Talvodor.PdfExtract
 		/// </summary>
 		public Annotation GetFirstAnnotation()
 		{
-			IntPtr swigPtr = ExpaPageGetFirstAnnotation(handle);
-			if(swigPtr == IntPtr.Zero)
+			IntPtr returnObj = ExpaPageGetFirstAnnotation(handle);
+			if(returnObj == IntPtr.Zero)
 			{
 				return null;
 			} 
 
-			return new Annotation(swigPtr);
+			return new Annotation(returnObj);
 		}
 
 		/// <summary>
@@ -239,13 +233,13 @@ namespace Talvodor.PdfExtract
 		/// </summary>
 		public Annotation GetNextAnnotation()
 		{
-			IntPtr swigPtr = ExpaPageGetNextAnnotation(handle);
-			if(swigPtr == IntPtr.Zero)
+			IntPtr returnObj = ExpaPageGetNextAnnotation(handle);
+			if(returnObj == IntPtr.Zero)
 			{
 				return null;
 			} 
 
-			return new Annotation(swigPtr);
+			return new Annotation(returnObj);
 		}
 
 		#endregion
