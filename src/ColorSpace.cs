@@ -94,7 +94,7 @@ namespace Talvodor.PdfExtract
         {
             // The short component index is widened to int for the native call. The result is read
             // as a narrow ANSI string, and a zero pointer yields null.
-            IntPtr retObj = ExpaCSGetColorantName(this.handle, (int)component);
+            IntPtr retObj = ExpaCSGetColorantName(this.handle, component);
             if (retObj == IntPtr.Zero)
             {
                 return null;
